@@ -30,7 +30,7 @@ namespace CWAPI.Items
         //Loads item sprite, attached it to ModdedItem.cs, and puts it in the ghost batteriesdata
         public ModdedItem()
         {
-            ItemSprite = LoadSprite();
+            ItemSprite = LoadSprite() ?? Sprite.Create(new Texture2D(1,1), new(), Vector2.zero);
             ItemSprite.name = "ModdedItem";
             // The flag is set just before CreateInstance and cleared just after, because the
             // postfix acts on every SDFSpriteMetadataAsset built while it is raised.
