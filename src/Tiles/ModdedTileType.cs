@@ -217,16 +217,17 @@ public abstract class ModdedTileType
         /// <summary>
         /// Runs before the game's own adjustments only when the player owns an odd number of
         /// unpacked Hourglass items. With 1 or 3 the modulo is 1, so this loop runs and the postfix
-        /// returns early; exactly one of the two runs per call.
+        /// returns early; exactly one of the two runs per call. The effects start from the grid
+        /// the game is about to adjust, and the game's adjustments start from what they return.
         /// </summary>
-        public static void Prefix(ref GridData __result, int gridNumber, int numberOfGrids, List<HistoricWord> previousWords, List<BoardGenVizInfo> vizSteps, bool isReroll)
+        public static void Prefix(ref GridData gridData, int gridNumber, int numberOfGrids, List<HistoricWord> previousWords, List<BoardGenVizInfo> vizSteps, bool isReroll)
         {
             if (GameStatics.GetPlayer().GetUnpackedItemsOfType(typeof(Hourglass), false).Count % 2 == 0) return;
             foreach (ModdedTileType tileType in TileUtils.ModdedTileTypes)
             {
                 // Each modded type receives the grid returned by the one before it, in
                 // ModdedTileTypes order, so later types see earlier types' changes.
-                __result = tileType.ApplyStartOfGridEffect(__result, gridNumber, numberOfGrids, previousWords, vizSteps, isReroll);
+                gridData = tileType.ApplyStartOfGridEffect(gridData, gridNumber, numberOfGrids, previousWords, vizSteps, isReroll);
             }
         }
         
