@@ -302,6 +302,31 @@ public abstract class ModdedTileType
         private static Dictionary<TileObject, GameObject> normalGlitchMeshes = new Dictionary<TileObject, GameObject>();
         
         private static TileType currentTileType;
+
+        /// <summary>
+        /// Before the game shows a modded tile, keeps the object's own mesh and puts the type's
+        /// tileMesh in its place. A type without a tileMesh keeps the object's own.
+        /// </summary>
+        public static void Prefix(TileObject __instance, Tile tile, ref GameObject ____mesh)
+        {
+            currentTileType = tile.MyTileType;
+            if ((int) currentTileType <= 11) return;
+            ModdedTileType tileType = TileUtils.ModdedTileTypes.FirstOrDefault(t => t.tileType == currentTileType);
+            if (tileType?.tileMesh == null) return;
+            normalGlitchMeshes[__instance] = ____mesh;
+            ____mesh = tileType.tileMesh;
+        }
+
+        /// <summary>
+        /// Puts the object's own mesh back once the modded one is shown, so the next tile
+        /// populated on the same object shows its normal mesh.
+        /// </summary>
+        public static void Postfix(TileObject __instance, ref GameObject ____mesh)
+        {
+            if ((int) currentTileType <= 11 || !normalGlitchMeshes.TryGetValue(__instance, out GameObject normalMesh)) return;
+            ____mesh = normalMesh;
+            normalGlitchMeshes.Remove(__instance);
+        }
     }
     
     /// <summary>
