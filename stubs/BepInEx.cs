@@ -53,13 +53,15 @@ namespace BepInEx.Bootstrap
 
         public static void Start(params Assembly[] pluginAssemblies)
         {
-            var pluginTypes = pluginAssemblies.SelectMany(assembly => assembly.GetTypes())
-                .Where(type => typeof(BaseUnityPlugin).IsAssignableFrom(type) && !type.IsAbstract && type.GetCustomAttribute<BepInPlugin>() != null)
+            var plugins = pluginAssemblies.SelectMany(assembly => assembly.GetTypes())
+                .Where(type => typeof(BaseUnityPlugin).IsAssignableFrom(type) && !type.IsAbstract)
+                .Select(type => (type, info: new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>() }))
+                .Where(plugin => plugin.info.Metadata != null)
                 .ToList();
-            foreach (var type in pluginTypes)
-                PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>() };
-            foreach (var type in pluginTypes)
-                PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID].Instance = (BaseUnityPlugin)new GameObject(type.Name).AddComponent(type);
+            foreach (var (type, info) in plugins)
+                PluginInfos[info.Metadata.GUID] = info;
+            foreach (var (type, info) in plugins)
+                info.Instance = (BaseUnityPlugin)new GameObject(type.Name).AddComponent(type);
         }
     }
 }

@@ -24,7 +24,7 @@ namespace UnityEngine
 
         public static T FindFirstObjectByType<T>() where T : Object
         {
-            return GameObject.Live.Where(go => go.activeSelf).SelectMany(go => go.components).OfType<T>().FirstOrDefault();
+            return GameObject.ActiveComponents().OfType<T>().FirstOrDefault();
         }
     }
 
@@ -32,6 +32,8 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Live = new List<GameObject>();
         internal List<Component> components = new List<Component>();
+
+        internal static IEnumerable<Component> ActiveComponents() => Live.Where(go => go.activeSelf).SelectMany(go => go.components);
 
         public Transform transform { get; private set; }
         public bool activeSelf { get; private set; } = true;
@@ -306,7 +308,7 @@ namespace UnityEngine
         {
             for (int frame = 0; frame < count; frame++)
             {
-                var behaviours = GameObject.Live.Where(go => go.activeSelf).SelectMany(go => go.components).OfType<MonoBehaviour>().Where(b => b.enabled).ToList();
+                var behaviours = GameObject.ActiveComponents().OfType<MonoBehaviour>().Where(b => b.enabled).ToList();
                 foreach (var behaviour in behaviours.Where(b => !b.started))
                 {
                     behaviour.started = true;

@@ -66,10 +66,11 @@ public static class SaveManager
     {
         GameStatics.SaveSlot = slotIndex;
         _saveFile = new SaveFile();
-        if (!File.Exists(GetPath(slotIndex))) return;
+        string path = GetPath(slotIndex);
+        if (!File.Exists(path)) return;
 
         var ascensions = new fsData();
-        foreach (var parts in File.ReadAllLines(GetPath(slotIndex)).Select(line => line.Split('\t')))
+        foreach (var parts in File.ReadAllLines(path).Select(line => line.Split('\t')))
         {
             // A type that no longer loads reads as null.
             var type = Type.GetType(parts[1]);
@@ -87,8 +88,9 @@ public static class SaveManager
 
     public static void SaveFileToFile(int slotIndex)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(GetPath(slotIndex)));
-        File.WriteAllLines(GetPath(slotIndex), _saveFile.UnlockedItems.Select(type => "Item\t" + type.AssemblyQualifiedName)
+        string path = GetPath(slotIndex);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllLines(path, _saveFile.UnlockedItems.Select(type => "Item\t" + type.AssemblyQualifiedName)
             .Concat(_saveFile.UnlockedCharacters.Select(type => "Character\t" + type.AssemblyQualifiedName))
             .Concat(_saveFile.CompletedChallenges.Select(type => "Challenge\t" + type.AssemblyQualifiedName))
             .Concat(_saveFile.CharacterHighestCompletedAscensions.Select(entry => $"Ascension\t{entry.Key.AssemblyQualifiedName}\t{entry.Value}")));
