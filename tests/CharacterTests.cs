@@ -93,13 +93,18 @@ public class CharacterTests : HostedTest
         LoadModdedSave(2, SaveOfAll(false));
         SaveManager.SetChallengeComplete(typeof(ExampleChallenge));
         Assert.True(ItemUtils.ModdedItems.OfType<ExampleItem>().Single().IsUnlocked);
-        Assert.Contains("[ITEM | True] Example Item\n", File.ReadAllText(ModdedSaveManager.GetSaveFilePath(2)));
+        string saved = File.ReadAllText(ModdedSaveManager.GetSaveFilePath(2));
+        Assert.Contains("[ITEM | True] Example Item\n", saved);
+        Assert.Contains("[CHAL | True] Example Challenge\n[CHAL | False] Test Challenge\n", saved);
+        Assert.True(SaveManager.IsChallengeComplete(typeof(ExampleChallenge)) && SaveManager.IsChallengeComplete(new ExampleChallenge()));
+        Assert.False(SaveManager.IsChallengeComplete(typeof(TestChallenge)) || SaveManager.IsChallengeComplete(new TestChallenge()));
         Assert.DoesNotContain(typeof(ExampleChallenge), GameSave.CompletedChallenges);
 
         SaveManager.SetChallengeComplete(typeof(HourglassChallenge));
         Assert.Contains(typeof(HourglassChallenge), GameSave.CompletedChallenges);
         Assert.Contains("Couldn't Find Challenge Item", Logged(() => SaveManager.SetChallengeComplete(typeof(TestChallenge))));
         Assert.DoesNotContain(typeof(TestChallenge), GameSave.CompletedChallenges);
+        Assert.Contains("[CHAL | True] Test Challenge\n", File.ReadAllText(ModdedSaveManager.GetSaveFilePath(2)));
     }
 
     [Fact]

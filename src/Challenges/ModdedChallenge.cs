@@ -1,8 +1,8 @@
 /*
  * Lets add-on challenges appear on the challenge screen, unlock an add-on item when finished, and
  * report completion from their own IsCompleted field. Completing one skips the game's
- * SetChallengeComplete. Instead it sets isUnlocked on the matching registered ModdedItem and
- * writes the modded save for the current slot. Challenges are matched to registered instances by
+ * SetChallengeComplete. Instead it sets the registered challenge's IsCompleted, sets isUnlocked on
+ * the matching registered ModdedItem and writes the modded save for the current slot. Challenges are matched to registered instances by
  * exact runtime type.
  */
 using HarmonyLib;
@@ -88,6 +88,7 @@ namespace CWAPI.Challenges
                         Plugin.Log.LogError($"Couldn't Find Challenge You Just Completed!");
                         return false;
                     }
+                    challenge.IsCompleted = true;
                     challenge.UnlockItem();
                     
                     // The unlock is saved at once for the current slot.
