@@ -132,11 +132,13 @@ public class ItemTests : HostedTest
     {
         var console = SceneConsole;
         var inventory = GameStatics.GetPlayer().Inventory;
-        Call(console, "TryExecuteCommand", "give Example-Item -f");
+        Assert.DoesNotContain("No such item", Logged(() => Call(console, "TryExecuteCommand", "give Example-Item -f")));
         Assert.True(Assert.IsType<ExampleItem>(inventory.Last()).IsFoil);
         Assert.Same(inventory.Last(), CharacterInfoPanel.SingletonInventoryVisualController.ShownItems.Last());
         Call(console, "TryExecuteCommand", "give Test-Item");
         Assert.False(Assert.IsType<TestItem>(inventory.Last()).IsFoil);
-        Assert.Contains("Item Not Found Even In Modded Items", Logged(() => Call(console, "TryExecuteCommand", "give Missing-Item")));
+        string missing = Logged(() => Call(console, "TryExecuteCommand", "give Missing-Item"));
+        Assert.Contains("Item Not Found Even In Modded Items", missing);
+        Assert.Contains("No such item: Missing-Item", missing);
     }
 }

@@ -35,7 +35,8 @@ public class StartTests : HostedTest
             "Modded Items Found: Example Item", "Modded Tiles Found: Example Tile",
             "Modded Characters Found: Example Character", "Modded Challenges Found: Example Challenge",
             "Pin Character: Example Character", "Console toggled: True", "Gave Item: Example Item",
-            "slot_1_modded.txt, slot_2_modded.txt, slot_3_modded.txt", "[ITEM | True] Example Item\n[CHAR | False] Example Character"
+            "slot_1_modded.txt, slot_2_modded.txt, slot_3_modded.txt", "[ITEM | True] Example Item\n[CHAR | False] Example Character\n[CHAL | True] Example Challenge\n"
         ], expected => Assert.Contains(expected, output));
+        Assert.DoesNotContain("No such item", output);
     }
 }

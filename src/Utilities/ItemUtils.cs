@@ -171,11 +171,12 @@ namespace CWAPI.Utilities {
         [HarmonyPatch(typeof(ConsoleController), "GiveItem", new Type[] { typeof(string[]) })]
         public static class AddItemsToConsolePool_Patch
         {
-            // The prefix returns void, so the original GiveItem still runs after it.
-            public static void Prefix(ref string[] args)
+            // Returning false skips the original GiveItem once a modded item is given; every other
+            // path returns true and the original still runs after it.
+            public static bool Prefix(ref string[] args)
             {
                 // With one element there is no item argument at args[1].
-                if (args.Length == 1) return;
+                if (args.Length == 1) return true;
 
                 // Without an assembly-qualified name, Type.GetType searches only the calling
                 // assembly and mscorlib.
@@ -209,10 +210,11 @@ namespace CWAPI.Utilities {
                             // Refreshes the inventory display so the new item appears.
                             CharacterInfoPanel.SingletonInventoryVisualController.PopulateAll();
                             Plugin.Log.LogDebug("Gave Item: " + itemInstance.Name);
-                            return;
+                            return false;
                         }
                     } else Plugin.Log.LogError("Item Not Found Even In Modded Items");
                 }
+                return true;
             }
         }
     }
