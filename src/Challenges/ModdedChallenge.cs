@@ -2,8 +2,8 @@
  * Lets add-on challenges appear on the challenge screen, unlock an add-on item when finished, and
  * report completion from their own IsCompleted field. Completing one skips the game's
  * SetChallengeComplete. Instead it sets the registered challenge's IsCompleted, sets isUnlocked on
- * the matching registered ModdedItem and writes the modded save for the current slot. Challenges are matched to registered instances by
- * exact runtime type.
+ * the matching registered ModdedItem and writes the modded save for the current slot. Challenges
+ * are matched to registered instances by exact runtime type.
  */
 using HarmonyLib;
 using System;
