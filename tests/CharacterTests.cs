@@ -35,6 +35,9 @@ public class CharacterTests : HostedTest
         Assert.All(tiles, tile => Assert.True(tile.gameObject.activeSelf && tile.transform.parent == grid.transform));
         // Five tiles make two columns of four, so cells grow by 3 / 2.
         Assert.Equal((GridLayoutGroup.Constraint.Flexible, 150f), (grid.constraint, grid.cellSize.x));
+
+        slot.Populate(new SaveFile(), false);
+        Assert.Equal((5, 150f), (Field<CharacterSelectTile[]>(slot, "_characterTiles").Length, grid.cellSize.x));
     }
 
     [Fact]

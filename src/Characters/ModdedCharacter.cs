@@ -58,6 +58,9 @@ namespace CWAPI.Characters
                 {
                     return;
                 }
+                // A slot populated again already holds its clones, so nothing is cloned or
+                // rescaled twice.
+                if (____characterTiles.Any(tile => tile.name == "ModdedCharacterTile")) return;
 
                 foreach (var characterTile in ____characterTiles)
                 {
@@ -86,6 +89,7 @@ namespace CWAPI.Characters
                 foreach (var moddedCharacter in CharacterUtils.ModdedCharacters)
                 {
                     var tileGO = UnityEngine.Object.Instantiate(vanillaTileGO, tileParent.transform, false);
+                    tileGO.name = "ModdedCharacterTile";
                     var moddedTile = tileGO.GetComponentInChildren<CharacterSelectTile>();
 
                     moddedTile.Populate(moddedCharacter, null, true);

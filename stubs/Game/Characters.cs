@@ -90,7 +90,8 @@ public class SaveSlotController : MonoBehaviour
 
     public void Populate(SaveFile saveFile, bool isNewFile)
     {
-        for (int i = 0; i < _characterTiles.Length; i++)
+        // Fills the tile of each of the game's own characters; tiles past them are left as they are.
+        for (int i = 0; i < Character.GetAllCharacters().Count; i++)
         {
             var character = (Character)Activator.CreateInstance(Character.GetAllCharacters()[i]);
             _characterTiles[i].Populate(character, null, saveFile.UnlockedCharacters.Contains(character.GetType()));
