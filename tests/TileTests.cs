@@ -26,7 +26,7 @@ public class TileTests : HostedTest
     public void EachModdedTileOfTheFinalBoardGetsItsSpawnEffectOnce()
     {
         RecordingTile.Calls.Clear();
-        new GridUtilitySingleton().GenerateGrid(2, 4, 3, 3, [], [], out var vizSteps, true, [new('A', Test), new('B', TileType.RED), new('C', Xeno)]);
+        new GridUtilitySingleton().GenerateGrid(2, 4, 3, 3, [], [], out var vizSteps, true, [new('A', Test), new('B', TileType.RED), new('C', Xeno), new('D', (TileType)30)]);
         var board = vizSteps.Last().Grid;
         var spawns = Recorded("spawn").Select(call => ((Tile Tile, GridData Grid, bool IsReroll))call.Argument).ToList();
         Assert.Equal([Test, Xeno], spawns.Select(spawn => spawn.Tile.MyTileType));
@@ -151,5 +151,7 @@ public class TileTests : HostedTest
         Assert.Empty(steps[2].LettersOnGridToPulse);
         Assert.Equal([("tile bonus", 1), ("word bonus", 123), ("tile bonus", 2), ("word bonus", 223)], RecordingTile.Calls.Select(call => (call.Hook, call.Argument)));
         Assert.Single(ScoreCalculation.CalculateOverallScore([new() { SelectedTile = red }], ["R"], [], [], [], new GridData(), 1));
+        // A type above 11 that no mod registered still gets its step, with no bonus.
+        Assert.Equal(2, ScoreCalculation.CalculateOverallScore([new() { SelectedTile = new('U', (TileType)30) }], ["U"], [], [], [], new GridData(), 1).Count);
     }
 }

@@ -200,8 +200,9 @@ public abstract class ModdedTileType
                 ModdedTileType tileType = TileUtils.ModdedTileTypes.FirstOrDefault(t => t.tileType == tile.MyTileType);
                 
                 // Every modded tile on the final board triggers its type's spawn effect once, in
-                // GridTiles order, with isReroll passed on from GenerateGrid.
-                tileType.ApplyTileSpawnEffect(tile, vizSteps.Last().Grid, gridNumber, numberOfGrids, previousWords, vizSteps, isReroll);
+                // GridTiles order, with isReroll passed on from GenerateGrid. A type with no
+                // registered ModdedTileType has no effect.
+                tileType?.ApplyTileSpawnEffect(tile, vizSteps.Last().Grid, gridNumber, numberOfGrids, previousWords, vizSteps, isReroll);
             }
         }
     }
@@ -615,12 +616,13 @@ public abstract class ModdedTileType
                 if (modded != null && modded.pulses) step.LettersOnGridToPulse.Add(selectedTile.SelectedTile);
                 // The index is the tile's position in selectedTiles, and the tile list is rebuilt
                 // in the same order, so both refer to the same tile. IndexOf returns the first
-                // matching position.
-                modded.ApplyTileBonus(step, selectedTiles.IndexOf(selectedTile),
+                // matching position. A type with no registered ModdedTileType adds no bonus, and
+                // its step is appended unchanged.
+                modded?.ApplyTileBonus(step, selectedTiles.IndexOf(selectedTile),
                     selectedTiles.Select(selTile => selTile.SelectedTile).ToList(), selectedTiles, historicWords,
                     gridData);
                 // Both hooks edit the same step: tile bonus first, then word bonus.
-                modded.ApplyWordBonus(step, gridNumber,
+                modded?.ApplyWordBonus(step, gridNumber,
                     selectedTiles.Select(selTile => selTile.SelectedTile).ToList(), words, selectedTiles, historicWords,
                     gridData);
                 vizInfo.Add(step);
