@@ -91,9 +91,10 @@ public class SaveSlotController : MonoBehaviour
     public void Populate(SaveFile saveFile, bool isNewFile)
     {
         // Fills the tile of each of the game's own characters; tiles past them are left as they are.
-        for (int i = 0; i < Character.GetAllCharacters().Count; i++)
+        var characters = Character.GetAllCharacters();
+        for (int i = 0; i < characters.Count; i++)
         {
-            var character = (Character)Activator.CreateInstance(Character.GetAllCharacters()[i]);
+            var character = (Character)Activator.CreateInstance(characters[i]);
             _characterTiles[i].Populate(character, null, saveFile.UnlockedCharacters.Contains(character.GetType()));
         }
     }
