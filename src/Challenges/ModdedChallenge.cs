@@ -31,16 +31,16 @@ namespace CWAPI.Challenges
 
         public void UnlockItem()
         {
-            var Item = ItemUtils.ModdedItems.FirstOrDefault((ModdedItem i) => i.GetType() == ChallengeUnlock);
+            var item = ItemUtils.ModdedItems.FirstOrDefault((ModdedItem i) => i.GetType() == ChallengeUnlock);
 
-            if (Item == null)
+            if (item == null)
             {
                 Plugin.Log.LogError($"Error: Couldn't Find Challenge Item: {ChallengeUnlock}");
                 return;
             }
             // Sets the flag on the shared registered instance, so its IsUnlocked turns true
             // everywhere unless CheckUnlocked is overridden.
-            Item.isUnlocked = true;
+            item.isUnlocked = true;
         }
 
         //Allows the modded challenges to show up on the challenge select screen, unlocks the item

@@ -150,7 +150,7 @@ namespace CWAPI.Characters
         }
 
         [HarmonyPatch(typeof(SaveManager), nameof(SaveManager.IsCharacterUnlocked), [typeof(Character)])]
-        public static class GetUnlockedModdedCharacters2
+        public static class IsModdedCharacterUnlocked
         {
             public static void Postfix(ref bool __result, Character character)
             {
@@ -159,11 +159,11 @@ namespace CWAPI.Characters
                 // modded list.
                 if (__result) return;
 
-                foreach (var mChar in CharacterUtils.ModdedCharacters)
+                foreach (var moddedCharacter in CharacterUtils.ModdedCharacters)
                 {
-                    if (mChar.GetType() == character.GetType())
+                    if (moddedCharacter.GetType() == character.GetType())
                     {
-                        __result = mChar.IsUnlocked;
+                        __result = moddedCharacter.IsUnlocked;
                         return;
                     }
                 }

@@ -93,12 +93,12 @@ namespace CWAPI.Items
             [HarmonyTranspiler]
             public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
             {
-                MethodInfo method1 = AccessTools.Method(typeof(List<Character>), nameof(List<Character>.Find));
-                MethodInfo method2 = AccessTools.Method(typeof(LockedCardPopulatePatch), nameof(GetCharacter));
+                MethodInfo findMethod = AccessTools.Method(typeof(List<Character>), nameof(List<Character>.Find));
+                MethodInfo getCharacterMethod = AccessTools.Method(typeof(LockedCardPopulatePatch), nameof(GetCharacter));
 
                 CodeMatcher matcher = new CodeMatcher(instructions);
                 matcher.MatchStartForward(
-                    new CodeMatch(OpCodes.Callvirt, method1)
+                    new CodeMatch(OpCodes.Callvirt, findMethod)
                 );
 
                 if (matcher.IsValid)
@@ -110,7 +110,7 @@ namespace CWAPI.Items
                     matcher.Advance(1);
                     matcher.InsertAndAdvance(
                         new CodeInstruction(OpCodes.Ldarg_1),
-                        new CodeInstruction(OpCodes.Call, method2)
+                        new CodeInstruction(OpCodes.Call, getCharacterMethod)
                     );
                 } else
                 {

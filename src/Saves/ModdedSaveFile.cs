@@ -123,13 +123,13 @@ namespace CWAPI.Saves
 						// names are skipped silently, while a known name whose modifier
 						// bool.TryParse rejects is logged as an error.
 						var item = ItemUtils.ModdedItems.FirstOrDefault(i => i.Name == dataName);
-						if (item != null && bool.TryParse(dataModifier, out bool result))
+						if (item != null && bool.TryParse(dataModifier, out bool itemUnlocked))
 						{
-							Plugin.Log.LogInfo($"{item.Name} isUnlocked? {result}");
+							Plugin.Log.LogInfo($"{item.Name} isUnlocked? {itemUnlocked}");
 							if (newSave.ModdedItemsDictionary.ContainsKey(item.GetType()))
-								newSave.ModdedItemsDictionary[item.GetType()] = result;
+								newSave.ModdedItemsDictionary[item.GetType()] = itemUnlocked;
 							else
-								newSave.ModdedItemsDictionary.Add(item.GetType(), result);
+								newSave.ModdedItemsDictionary.Add(item.GetType(), itemUnlocked);
 						}
 						else if (item != null)
 							Plugin.Log.LogError($"Error: Item Formatted Impoperly - {line}");
@@ -138,26 +138,26 @@ namespace CWAPI.Saves
 						// Characters match on GetName() and challenges on ChallengeName, with the
 						// same skip and error rules as items.
 						var chara = CharacterUtils.ModdedCharacters.FirstOrDefault(chara => chara.GetName() == dataName);
-						if (chara != null && bool.TryParse(dataModifier, out bool result2))
+						if (chara != null && bool.TryParse(dataModifier, out bool characterUnlocked))
 						{
-							Plugin.Log.LogInfo($"{chara.GetName()} isUnlocked? {result2}");
+							Plugin.Log.LogInfo($"{chara.GetName()} isUnlocked? {characterUnlocked}");
 							if (newSave.ModdedCharactersDictionary.ContainsKey(chara.GetType()))
-								newSave.ModdedCharactersDictionary[chara.GetType()] = result2;
+								newSave.ModdedCharactersDictionary[chara.GetType()] = characterUnlocked;
 							else
-								newSave.ModdedCharactersDictionary.Add(chara.GetType(), result2);
+								newSave.ModdedCharactersDictionary.Add(chara.GetType(), characterUnlocked);
 						}
 						else if (chara != null)
 							Plugin.Log.LogError($"Error: Character Formatted Impoperly - {line}");
 						break;
 					case "CHAL":
 						var chal = ChallengeUtils.ModdedChallenges.FirstOrDefault(chal => chal.ChallengeName == dataName);
-						if (chal != null && bool.TryParse(dataModifier, out bool result3))
+						if (chal != null && bool.TryParse(dataModifier, out bool challengeCompleted))
 						{
-							Plugin.Log.LogInfo($"{chal.ChallengeName} isUnlocked? {result3}");
+							Plugin.Log.LogInfo($"{chal.ChallengeName} isUnlocked? {challengeCompleted}");
 							if (newSave.ModdedChallengesDictionary.ContainsKey(chal.GetType()))
-								newSave.ModdedChallengesDictionary[chal.GetType()] = result3;
+								newSave.ModdedChallengesDictionary[chal.GetType()] = challengeCompleted;
 							else
-								newSave.ModdedChallengesDictionary.Add(chal.GetType(), result3);
+								newSave.ModdedChallengesDictionary.Add(chal.GetType(), challengeCompleted);
 						}
 						else if (chal != null)
 							Plugin.Log.LogError($"Error: Challenge Formatted Impoperly - {line}");

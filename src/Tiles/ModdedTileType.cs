@@ -349,25 +349,25 @@ public abstract class ModdedTileType
             if (!____tileColorGOs.Any(GO => GO.name == "ModdedTile"))
             {
                 // instantiate a new gameobject using the normal 2 color tile as a base
-                GameObject CGO = UnityEngine.Object.Instantiate<GameObject>(____tileColorGOs[2], ____tileColorGOs[0].transform.parent, false);
-                CGO.name = "ModdedTile";
+                GameObject moddedTileGO = UnityEngine.Object.Instantiate<GameObject>(____tileColorGOs[2], ____tileColorGOs[0].transform.parent, false);
+                moddedTileGO.name = "ModdedTile";
 
-                if (CGO == null)
+                if (moddedTileGO == null)
                 {
                     Plugin.Log.LogError("Error: ModdedTileColorGameObject Failed To Set");
                 }
                 
                 // convert to list which allows for easy addition
-                List<GameObject> GOtemp = ____tileColorGOs.ToList();
+                List<GameObject> tileColorGOList = ____tileColorGOs.ToList();
                 // Appending puts the clone after every existing entry. The grown array is written
                 // back through the ref field, so later calls find the clone instead of cloning
                 // again.
-                GOtemp.Add(CGO);
+                tileColorGOList.Add(moddedTileGO);
 			
-                ____tileColorGOs = new GameObject[GOtemp.Count];
+                ____tileColorGOs = new GameObject[tileColorGOList.Count];
                 
                 // convert back to array stored in game
-                ____tileColorGOs = GOtemp.ToArray();
+                ____tileColorGOs = tileColorGOList.ToArray();
             }
             
             __result = ____tileColorGOs.FirstOrDefault(GO => GO.name == "ModdedTile");

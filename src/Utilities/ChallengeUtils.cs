@@ -25,9 +25,9 @@ namespace CWAPI.Utilities
                     .ToList();
                 // One instance per type. Activator needs a public parameterless constructor, and a
                 // throw here aborts the rest of the scan.
-                foreach (Type itemType in allChallengeTypes)
-                    if (!ModdedChallenges.Exists(item => item.GetType() == itemType))
-                        ModdedChallenges.Add((Challenges.ModdedChallenge)Activator.CreateInstance(itemType));
+                foreach (Type challengeType in allChallengeTypes)
+                    if (!ModdedChallenges.Exists(challenge => challenge.GetType() == challengeType))
+                        ModdedChallenges.Add((Challenges.ModdedChallenge)Activator.CreateInstance(challengeType));
             }
 
             if (ModdedChallenges.Count > 0)

@@ -34,9 +34,9 @@ namespace CWAPI.Utilities
                     .Where(type => type.IsClass && !type.IsAbstract && type.IsSubclassOf(typeof(ModdedCharacter)))
                     .ToList();
                 // The Exists check keeps one instance per type, even across assemblies.
-                foreach (Type itemType in allCharTypes)
-                    if (!ModdedCharacters.Exists(item => item.GetType() == itemType))
-                        ModdedCharacters.Add((ModdedCharacter)Activator.CreateInstance(itemType));
+                foreach (Type characterType in allCharTypes)
+                    if (!ModdedCharacters.Exists(character => character.GetType() == characterType))
+                        ModdedCharacters.Add((ModdedCharacter)Activator.CreateInstance(characterType));
             }
 
             if (ModdedCharacters.Count > 0)

@@ -58,7 +58,7 @@ namespace CWAPI.Utilities {
         }
 
         [HarmonyPatch(typeof(CollectionCanvasController), "Start")]
-        public static class AddItemsToColleciton_Patch
+        public static class AddItemsToCollection_Patch
         {
             /// <summary>
             /// The triple-underscore parameter is Harmony's ref to the private AlphabeticalItems
@@ -186,14 +186,14 @@ namespace CWAPI.Utilities {
                 {
                     Plugin.Log.LogDebug("Console Error: Type Is Null. Testing With Extension:");
 
-                    var parts = args[1];
+                    var itemName = args[1];
                     // Spaces in names are typed as hyphens, and the match is case-sensitive: an
                     // item named "Lucky Coin" matches the argument "Lucky-Coin".
-                    if (ItemUtils.ModdedItems.Any(item => item.Name.Replace(" ", "-") == parts))
+                    if (ItemUtils.ModdedItems.Any(item => item.Name.Replace(" ", "-") == itemName))
                     {
                         // If two items map to the same hyphenated name, the first in ModdedItems
                         // wins.
-                        itemType = ItemUtils.ModdedItems.FirstOrDefault(item => item.Name.Replace(" ", "-") == parts).GetType();
+                        itemType = ItemUtils.ModdedItems.FirstOrDefault(item => item.Name.Replace(" ", "-") == itemName).GetType();
 
                         if (itemType != null && itemType.IsSubclassOf(typeof(Item))) {
 

@@ -27,11 +27,11 @@ namespace CWAPI.Utilities
 
             foreach (var assembly in Plugin.loadedPlugins.Values.Where(info => info.Instance != null).Select(info => info.Instance.GetType().Assembly).Distinct())
             {
-                var allItemTypes = assembly.GetTypes()
+                var allTileTypes = assembly.GetTypes()
                     .Where(type => type.IsClass && !type.IsAbstract && type.IsSubclassOf(typeof(ModdedTileType)))
                     .ToList();
 
-                foreach (Type tileType in allItemTypes)
+                foreach (Type tileType in allTileTypes)
                 {
                     if (!ModdedTileTypes.Exists(tile => tile.GetType() == tileType))
                     {
