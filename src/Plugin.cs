@@ -31,7 +31,7 @@ namespace CWAPI
         /// Reads through Instance, so any log call made before Awake assigns Instance throws a
         /// NullReferenceException.
         /// </summary>
-        public static new ManualLogSource Log => Instance.Logger;
+        public static ManualLogSource Log => Instance.Logger;
 
         /// <summary>
         /// Replaced in Awake by Chainloader.PluginInfos. Every Utils scan finds mod assemblies

@@ -109,7 +109,7 @@ namespace CWAPI.Saves
 				var dataModifier = line.Substring(line.IndexOf('|') + 2, line.IndexOf(']') - (line.IndexOf('|') + 2));
 				var dataName = line.Substring(line.IndexOf(']') + 2);
 				
-				Plugin.Log.LogInfo(($"{dataType}|{dataModifier}|{dataName}"));
+				Plugin.Log.LogInfo($"{dataType}|{dataModifier}|{dataName}");
 				
 				switch (dataType)
 				{

@@ -50,7 +50,7 @@ namespace CWAPI.Saves
             // Only slotIndex fills the name, and 0 means the current GameStatics.SaveSlot. Slot 2
             // gives "slot_2_modded.txt" in Saves/Local under Unity's persistent data folder, which
             // is created on demand above.
-            return System.IO.Path.Combine(moddedDirectory, string.Format("slot_{1}_modded.txt", GameStatics.SaveDirectory, slotIndex == 0 ? GameStatics.SaveSlot : slotIndex));
+            return System.IO.Path.Combine(moddedDirectory, string.Format("slot_{0}_modded.txt", slotIndex == 0 ? GameStatics.SaveSlot : slotIndex));
         }
 
         //Simply creates a new save file on the path designated if there is none
@@ -102,8 +102,6 @@ namespace CWAPI.Saves
             Plugin.Log.LogInfo($"File Contents:\n{fileContents}");
 
             System.IO.File.WriteAllText(path, fileContents);
-
-            return;
         }
 
         //Creates a modded save file instance based on the contents of a path
@@ -122,8 +120,6 @@ namespace CWAPI.Saves
             }
             ModSaveFile = ModdedSaveFile.GetSaveFromPath(GetSaveFilePath(slotIndex));
             ModSaveFile.UpdateCurrentToThis();
-
-            return;
         }
 
 

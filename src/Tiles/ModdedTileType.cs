@@ -12,13 +12,11 @@
 using BepInEx;
 using HarmonyLib;
 using CWAPI.Utilities;
-#pragma warning disable CS0105
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Object = System.Object;
 using System.Reflection.Emit;
 using UnityEngine;
 using UnityEngine.UI;
@@ -364,8 +362,6 @@ public abstract class ModdedTileType
                 // again.
                 tileColorGOList.Add(moddedTileGO);
 			
-                ____tileColorGOs = new GameObject[tileColorGOList.Count];
-                
                 // convert back to array stored in game
                 ____tileColorGOs = tileColorGOList.ToArray();
             }

@@ -53,7 +53,7 @@ namespace CWAPI.Utilities
         {
             // Falls back to TileType 0 when T has no registered instance, for example before
             // PopulateModdedTileTypes has run.
-            return ModdedTileTypes.FirstOrDefault(t => t.GetType() == typeof(T))?.tileType ?? 0x00;
+            return ModdedTileTypes.FirstOrDefault(t => t.GetType() == typeof(T))?.tileType ?? 0;
         }
     }
 }
